@@ -160,6 +160,8 @@ namespace SOLNOTEC.Extensions
 		{
 			this.onConsole("establishLicense");
 
+			this._license.onConsole += this.onConsole;
+
 			this._license.onException += this.onException;
 
 			this._license.onLicensed += this.onLicense;

@@ -1,9 +1,6 @@
 using Crestron.RAD.Common.Enums;
 using Crestron.RAD.Common.Interfaces;
 using Crestron.RAD.Common.Interfaces.ExtensionDevice;
-using Crestron.RAD.Common.Properties;
-using Crestron.RAD.Common.Transport;
-using Crestron.RAD.Common.Utilities;
 using Crestron.RAD.DeviceTypes.ExtensionDevice;
 using System;
 using System.Collections.Generic;
@@ -425,7 +422,6 @@ namespace SOLNOTEC.Extensions
                     if (_device.Outlets[i].Changed)
                     {
                         TriggerEvent(i, _device.Outlets[i].Powered ? eWattBoxAction.on : eWattBoxAction.off);
-                        TriggerEvent(i, _device.Outlets[i].Powered ? eWattBoxAction.off : eWattBoxAction.on);
 
                         if (i == _currentOutlet)
                             handleOutletUpdate(i);
