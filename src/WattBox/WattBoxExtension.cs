@@ -425,6 +425,7 @@ namespace SOLNOTEC.Extensions
 
                         if (i == _currentOutlet)
                             handleOutletUpdate(i);
+                        _device.Outlets[i].Changed = false;
                     }
                 }
 
