@@ -62,7 +62,7 @@ namespace CrestronHome
 
         public bool Execute(string line)
         {
-            string[] words = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+            string[] words = line.Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
             if (words.Length == 0) return true;
             if (words[0] == "quit")
             {
