@@ -1,4 +1,6 @@
+using System.Linq;
 using System.Threading;
+using SOLNOTEC.Device;
 using Xunit;
 
 namespace WattBox.Tests
@@ -15,6 +17,20 @@ namespace WattBox.Tests
                 Assert.Equal("Amp", rig.Host.Value("L01"));
                 rig.expect("I02", "icGenericSecurity");
                 Assert.True(rig.received("?OutletName"));
+            }
+        }
+
+        [Fact]
+        public void EstablishingAgainLogsInAgain()
+        {
+            using (Rig rig = new Rig("ssh"))
+            {
+                rig.expect("L01", "Projector");
+                WattBoxSSH transport = new WattBoxSSH(rig.Address, "admin", "wattbox");
+                transport.Establish();
+                Assert.True(Rig.waitFor(() => { lock (rig.Box) return rig.Box.Received.Count(x => x == "?Model") == 2; }));
+                transport.Establish();
+                Assert.True(Rig.waitFor(() => { lock (rig.Box) return rig.Box.Received.Count(x => x == "?Model") == 3; }));
             }
         }
 

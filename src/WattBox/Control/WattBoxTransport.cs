@@ -84,23 +84,21 @@ namespace SOLNOTEC.Device
         internal void spinUpCycle(int outlet, int seconds)
         {
             onConsole?.Invoke($"sinUp {outlet}:{seconds}");
-            _cycle = new Cycle(outlet, seconds);
-            Thread thread = new Thread(handleCycle);
+            Cycle cycle = new Cycle(outlet, seconds);
+            Thread thread = new Thread(() => handleCycle(cycle));
             thread.Start();
         }
 
-        private Cycle _cycle { get; set;  }
-
-        private void handleCycle()
+        private void handleCycle(Cycle cycle)
         {
-            onCycleOn?.Invoke(_cycle.Outlet);
+            onCycleOn?.Invoke(cycle.Outlet);
 
-            setOutlet(_cycle.Outlet,eWattBoxAction.off);
-            Thread.Sleep(_cycle.Seconds * 1000);
-            setOutlet(_cycle.Outlet, eWattBoxAction.on);
+            setOutlet(cycle.Outlet,eWattBoxAction.off);
+            Thread.Sleep(cycle.Seconds * 1000);
+            setOutlet(cycle.Outlet, eWattBoxAction.on);
             Thread.Sleep(1000);
 
-            onCycleOff?.Invoke(_cycle.Outlet);
+            onCycleOff?.Invoke(cycle.Outlet);
         }
 
         protected virtual void handleModel(string received)

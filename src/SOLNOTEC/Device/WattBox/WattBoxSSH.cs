@@ -30,6 +30,7 @@ namespace SOLNOTEC.Device
                 onConsole?.Invoke("USERNAME:  " + _username);
                 onConsole?.Invoke("PASSWORD:  ********");
                 onBegin?.Invoke();
+                _loggedIn = false;
                 try
                 {
                     _client = new SshClient(_ipaddress, _username, _password);
@@ -220,7 +221,7 @@ namespace SOLNOTEC.Device
         private void SendLine(string line, bool secret = false)
         {
             onConsole?.Invoke("Tx:[" + (secret ? "********" : line) + "]");
-            _stream.WriteLine(line);
+            lock (_stream) _stream.WriteLine(line);
         }
         
         private string createFilename()
