@@ -86,6 +86,11 @@ namespace WattBox.Tests
             lock (Box) return Box.Received.Contains(line);
         }
 
+        public int receivedCount(string line)
+        {
+            lock (Box) return Box.Received.Count(x => x == line);
+        }
+
         public static void send(string group, int port, string message)
         {
             using (UdpClient client = new UdpClient())

@@ -1,4 +1,3 @@
-using System.Linq;
 using System.Threading;
 using SOLNOTEC.Device;
 using Xunit;
@@ -28,9 +27,9 @@ namespace WattBox.Tests
                 rig.expect("L01", "Projector");
                 WattBoxSSH transport = new WattBoxSSH(rig.Address, "admin", "wattbox");
                 transport.Establish();
-                Assert.True(Rig.waitFor(() => { lock (rig.Box) return rig.Box.Received.Count(x => x == "?Model") == 2; }));
+                Assert.True(Rig.waitFor(() => rig.receivedCount("?Model") == 2));
                 transport.Establish();
-                Assert.True(Rig.waitFor(() => { lock (rig.Box) return rig.Box.Received.Count(x => x == "?Model") == 3; }));
+                Assert.True(Rig.waitFor(() => rig.receivedCount("?Model") == 3));
             }
         }
 

@@ -136,7 +136,7 @@ namespace WattBox.Tests
                 rig.Host.Execute("Outlet Cycle: Receiver");
                 Assert.True(Rig.waitFor(() => rig.received("/control.cgi?outlet=1&command=1")));
                 Assert.True(rig.received("/control.cgi?outlet=1&command=0"));
-                Assert.True(Rig.waitFor(() => { lock (rig.Box) return rig.Box.Received.Count(x => x == "/control.cgi?outlet=2&command=1") == 2; }));
+                Assert.True(Rig.waitFor(() => rig.receivedCount("/control.cgi?outlet=2&command=1") == 2));
                 rig.Host.Execute("Outlet Off: Display");
                 rig.Host.Execute("Outlet On: Display");
                 rig.Host.Execute("Outlet Cycle: Display");
