@@ -71,9 +71,9 @@ namespace SOLNOTEC.Device
     }
     #endregion
 
-    #region XmL
+    #region Xml
 
-    public static class XmL
+    public static class Xml
     {
         public static T Parse<T>(string xml)
         {

@@ -39,7 +39,7 @@ namespace SOLNOTEC.Device
  
                     if (!handle) return true;
 
-                    Status status = XmL.Parse<Status>(reply.Result);
+                    Status status = Xml.Parse<Status>(reply.Result);
 
                     handleModel(status.HardwareVersion);
                     handleOutletNames(status.OutletName);
@@ -103,7 +103,7 @@ namespace SOLNOTEC.Device
                     Task<string> reply = clienthandler.GetStringAsync($"control.cgi?outlet={outlet}&command={command}");
                     reply.Wait();
 
-                    Request request = XmL.Parse<Request>(reply.Result);
+                    Xml.Parse<Request>(reply.Result);
                     Refresh();
                 }
             }
