@@ -162,8 +162,7 @@ namespace SOLNOTEC.Extensions
         [ProgrammableOperation("Outlet On")]
         public void ShowerTurnOn([DynamicAvailableValues("WattBoxExtension", "Names", OperationType.NormalPriority)] string outlet)
         {
-            int index;
-            index = _device.Outlets.FindIndex(x => string.Equals(x.Name, outlet, System.StringComparison.OrdinalIgnoreCase));
+            int index = _device.Outlets.FindIndex(x => string.Equals(x.Name, outlet, System.StringComparison.OrdinalIgnoreCase));
             if (index < 0) return;
             if (_device.Outlets[index].Mode != eWattBoxMode.enabled) return;
             _device.setOutlet(index, eWattBoxAction.on, 0);
@@ -172,8 +171,7 @@ namespace SOLNOTEC.Extensions
         [ProgrammableOperation("Outlet Off")]
         public void ShowerTurnOff([DynamicAvailableValues("WattBoxExtension", "Names", OperationType.NormalPriority)] string outlet)
         {
-            int index;
-            index = _device.Outlets.FindIndex(x => string.Equals(x.Name, outlet, System.StringComparison.OrdinalIgnoreCase));
+            int index = _device.Outlets.FindIndex(x => string.Equals(x.Name, outlet, System.StringComparison.OrdinalIgnoreCase));
             if (index < 0) return;
             if (_device.Outlets[index].Mode != eWattBoxMode.enabled) return;
             _device.setOutlet(index, eWattBoxAction.off, 0);
@@ -182,8 +180,7 @@ namespace SOLNOTEC.Extensions
         [ProgrammableOperation("Outlet Cycle")]
         public void ShowerTurnCycle([DynamicAvailableValues("WattBoxExtension", "Names", OperationType.NormalPriority)] string outlet)
         {
-            int index;
-            index = _device.Outlets.FindIndex(x => string.Equals(x.Name, outlet, System.StringComparison.OrdinalIgnoreCase));
+            int index = _device.Outlets.FindIndex(x => string.Equals(x.Name, outlet, System.StringComparison.OrdinalIgnoreCase));
             if (index < 0) return;
             if (_device.Outlets[index].Mode != eWattBoxMode.enabled) return;
             _device.setOutlet(index, eWattBoxAction.cycle, _cycleSeconds);
@@ -192,8 +189,7 @@ namespace SOLNOTEC.Extensions
         [ProgrammableOperation("Outlet Reset")]
         public void ShowerTurnReset([DynamicAvailableValues("WattBoxExtension", "Names", OperationType.NormalPriority)] string outlet)
         {
-            int index;
-            index = _device.Outlets.FindIndex(x => string.Equals(x.Name, outlet, System.StringComparison.OrdinalIgnoreCase));
+            int index = _device.Outlets.FindIndex(x => string.Equals(x.Name, outlet, System.StringComparison.OrdinalIgnoreCase));
             if (index < 0) return;
             _device.setOutlet(index, eWattBoxAction.reset, 0);
         }
@@ -334,7 +330,7 @@ namespace SOLNOTEC.Extensions
             {
                 Connected = true;
                 _license.Link(_licenseKey);
-                Thread t = new Thread(new ThreadStart(SpinUp));
+                Thread t = new Thread(SpinUp);
                 t.Start();
             }
             catch (Exception ex)
@@ -346,15 +342,15 @@ namespace SOLNOTEC.Extensions
         void SpinUp()
         {
             _device = new WattBoxDevice();
-            _device.onBegin += new Action(onBegin);
-            _device.onEnd += new Action(onEnd);
-            _device.onUpdate += new Action(onUpdate);
-            _device.onConsole += new Action<string>(onConsole);
-            _device.onException += new Action<string, Exception>(onException);
-            _device.onOutletChanged += new Action<int>(handleOutletUpdate);
+            _device.onBegin += onBegin;
+            _device.onEnd += onEnd;
+            _device.onUpdate += onUpdate;
+            _device.onConsole += onConsole;
+            _device.onException += onException;
+            _device.onOutletChanged += handleOutletUpdate;
             _device.onConnectionError += handleConnectionError;
             _device.onInvalidLogin += handleInvalidLogin;
-            _device.onInvalidIPAddress += new Action(handleInvalidIPAddress);
+            _device.onInvalidIPAddress += handleInvalidIPAddress;
             _device.onCycleOn += handleCycleOn;
             _device.onCycleOff += handleCycleOff;
 
