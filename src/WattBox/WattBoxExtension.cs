@@ -356,7 +356,7 @@ namespace SOLNOTEC.Extensions
 
             _device.Filter = _filterOutlets;
             _device.Connect(_ipAddress, _username, _password);
-            if (!_device.Version)
+            if (!_device.IsSSH)
                 _enableMode = false;
         }
         void handleInvalidLogin()

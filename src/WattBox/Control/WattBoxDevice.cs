@@ -42,7 +42,7 @@ namespace SOLNOTEC.Device
         public int numOutlets { get { return _transport.numOutlets; } }
 
         public string Filter { get; set;  } = "";
-        public bool Version { get; set; }
+        public bool IsSSH { get; set; }
 
         public WattBoxDevice()
         {
@@ -75,11 +75,11 @@ namespace SOLNOTEC.Device
                     return;
                 }
 
-                Version = determineProtocol(ip, 22);
+                IsSSH = determineProtocol(ip, 22);
 
-                onConsole?.Invoke($"****Version {Version}");
+                onConsole?.Invoke($"****Version {IsSSH}");
 
-                if (Version)
+                if (IsSSH)
                     _transport = new WattBoxSSH(ip, username, password);
                 else
                 {
