@@ -226,7 +226,6 @@ namespace SOLNOTEC.Device
         
         private string createFilename()
         {
-            string dll = DLL.Replace('.', ':');
             string ipaddy = _ipaddress.Replace('.', ':');
             return "\\user\\SOLNOTEC\\WB:" + ipaddy + ".dat";
         }
