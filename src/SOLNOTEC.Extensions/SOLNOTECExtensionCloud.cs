@@ -172,7 +172,7 @@ namespace SOLNOTEC.Extensions
 
 			this._license.onDispose += this.onDispose;
 
-			this._isDebugging = !(!this._isTesting && !this._license.isDebugging) || this._license.isTesting;
+			this._isDebugging = this._isTesting || this._license.isDebugging || this._license.isTesting;
 
 			this.onDebugStateChanged(this._isDebugging);
 		}
@@ -225,7 +225,7 @@ namespace SOLNOTEC.Extensions
 		{
 			this.onConsole($"onDebugging {this._license.isDebugging}");
 
-			this._isDebugging = !(!this._isTesting && !this._license.isDebugging) || this._license.isTesting;
+			this._isDebugging = this._isTesting || this._license.isDebugging || this._license.isTesting;
 
 			this.onDebugStateChanged(this._isDebugging);
 		}
@@ -556,7 +556,7 @@ namespace SOLNOTEC.Extensions
 
 				this.ConnectionTransport = new HttpTransport();
 
-				this.DeviceProtocol = new Protocol(this.ConnectionTransport, (Byte)1);
+				this.DeviceProtocol = new Protocol(this.ConnectionTransport, 1);
 				this.DeviceProtocol.Initialize(this.DriverData);
 				((Protocol)this.DeviceProtocol).onStringChanged += this.onStrings;
 				((Protocol)this.DeviceProtocol).onBoolChanged += this.onBools;
