@@ -16,8 +16,7 @@ namespace SOLNOTEC.Support
             try
             {
                 string[] parts = sender.FullName.Split(',');
-                string args = parts[0];
-                string path = SOLNOTECFile.getSOLNOTECDirectory + args + (string.IsNullOrEmpty(paired) ? "" : "-" + paired) + ".fillins";
+                string path = SOLNOTECFile.getSOLNOTECDirectory + parts[0] + (string.IsNullOrEmpty(paired) ? "" : "-" + paired) + ".fillins";
                 FileInfo f = new FileInfo(path);
                 if (!f.Exists) return;
                 var data = File.ReadAllText(path);

@@ -106,7 +106,7 @@ namespace SOLNOTEC.Support
             try
             {
                 var sender = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-                int bytesSent = sender.SendTo(data, _sendEP);
+                sender.SendTo(data, _sendEP);
                 sender.Dispose();
             }
             catch (Exception e)
